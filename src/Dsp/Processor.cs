@@ -101,6 +101,8 @@ public sealed class ProcessorChain
     public void ProcessBlock(ReadOnlySpan<float> input, Span<float> output)
     {
         if (input.Length != output.Length) throw new ArgumentException("Audio buffer lengths differ");
+        // The whole block is checked first, so samples before a non-finite one never leave the chain.
+        foreach (float sample in input) if (!float.IsFinite(sample)) Faulted = true;
         Settings current = Volatile.Read(in requested);
         // Changes are detected by reference, so any new instance passed to SetSettings
         // reconfigures, even if its values are equal.
@@ -137,8 +139,8 @@ public sealed class ProcessorChain
             x = dry + blends[4] * (x - dry);
             x = limiter.Process(x * outputGain) * muteGain;
             if (!double.IsFinite(x)) Faulted = true;
-            // Faulted is never cleared here, so after one non-finite value every later sample is
-            // silent.
+            // Faulted is never cleared here, so after one non-finite value the whole block that
+            // held it and every later sample are silent.
             if (Faulted) x = 0;
             output[frame] = (float)x;
             inputPeak = Math.Max(Math.Abs(dry), inputPeak * peakDecay);

@@ -12,6 +12,16 @@ public sealed class JobTests : IDisposable
     public void Dispose() => Directory.Delete(directory, true);
 
     [Fact]
+    public void SelfTestPassesEveryCheck()
+    {
+        string path = Path.Combine(directory, "self-check.json");
+        Assert.Equal(0, SelfCheck.Run(path));
+        var report = JsonDocument.Parse(File.ReadAllText(path)).RootElement;
+        Assert.Equal(0, report.GetProperty("Failed").GetInt32());
+        Assert.All(report.GetProperty("Results").EnumerateArray(), r => Assert.True(r.GetProperty("Passed").GetBoolean(), r.GetProperty("Name").GetString()));
+    }
+
+    [Fact]
     public void ProbeSslPassesWithFramesProcessed()
     {
         string path = Path.Combine(directory, "probe.json");
