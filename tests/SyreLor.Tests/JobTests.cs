@@ -95,11 +95,12 @@ public sealed class JobTests : IDisposable
     {
         var settings = new Settings { Muted = false, InputDb = 3.5, DeEssWideband = true, CrossoverLow = 300, Eq = [new(120, 4, 2), new(450, 0, 1), new(1800, -3, .7), new(3500, 0, 1)] };
         // Saved as SavePreset writes it, loaded as LoadPreset reads it.
-        string json = JsonSerializer.Serialize(settings with { Muted = true }, new JsonSerializerOptions { WriteIndented = true });
+        var options = new JsonSerializerOptions { WriteIndented = true };
+        string json = JsonSerializer.Serialize(settings with { Muted = true }, options);
         var loaded = JsonSerializer.Deserialize<Settings>(json)!;
         loaded.Validate();
         Assert.True(loaded.Muted);
-        Assert.Equal(JsonSerializer.Serialize(settings with { Muted = true }), JsonSerializer.Serialize(loaded));
+        Assert.Equal(json, JsonSerializer.Serialize(loaded, options));
     }
 
     [Fact]
