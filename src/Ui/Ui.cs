@@ -143,7 +143,7 @@ public sealed class AudioPlot:FrameworkElement
             // Nearest bin, excluding DC and Nyquist. For example, 1 kHz at 48 kHz gives 1000 /
             // 48000 * 4096 = 85.3, which rounds to bin 85.
             int bin=Math.Clamp((int)Math.Round(hz/SampleRate*Size),1,Size/2-1);
-            double db=Dsp.AudioMath.Db(2*data[bin].Magnitude/((Size-1)/2.0));
+            double db=SpectrumBinDb(data==output,bin);
             // 0 dB sits at the top and -90 dB at the bottom.
             return top+height*-Math.Clamp(db,-90,0)/90;
         }
