@@ -12,7 +12,7 @@ public static class Program
         if (args.Length > 0 && args[0] == "--self-test")
         {
             string output = args.Length > 1 ? args[1] : Path.Combine(System.AppContext.BaseDirectory,"self-check.json");
-            return SyreLor.Verification.SelfCheck.Run(output);
+            return SelfCheck.Run(output);
         }
         // With no report path, --probe-ssl falls through to the main window.
         if (args.Length > 1 && args[0] == "--probe-ssl") return HardwareProbe.Run(args[1]);
@@ -20,8 +20,7 @@ public static class Program
         if (args.Length > 0 && args[0] == "--verify-ui")
         {
             var dir = args.Length > 1 ? args[1] : System.AppContext.BaseDirectory;
-            var code = SyreLor.Verification.UiCheck.Run(dir);
-            return code;
+            return UiCheck.Run(dir);
         }
         return app.Run(new SyreLor.Ui.MainWindow());
     }
