@@ -77,14 +77,14 @@ public sealed class ProcessorChain
     {
         // Coefficient changes ramp over 10 ms, e.g. 480 samples at 48000 Hz. At construction the
         // length is 0, so filters start on their final coefficients.
-        int blockLength = initial ? 0 : (int)(SampleRate * 0.010);
-        highPass.Set(s.HighPassEnabled ? Coefficients.Design(FilterKind.HighPass, SampleRate, s.HighPassHz, Math.Sqrt(0.5), 0) : Coefficients.Identity, blockLength);
-        lowPass.Set(s.LowPassEnabled ? Coefficients.Design(FilterKind.LowPass, SampleRate, s.LowPassHz, Math.Sqrt(0.5), 0) : Coefficients.Identity, blockLength);
+        int ramp = initial ? 0 : (int)(SampleRate * 0.010);
+        highPass.Set(s.HighPassEnabled ? Coefficients.Design(FilterKind.HighPass, SampleRate, s.HighPassHz, Math.Sqrt(0.5), 0) : Coefficients.Identity, ramp);
+        lowPass.Set(s.LowPassEnabled ? Coefficients.Design(FilterKind.LowPass, SampleRate, s.LowPassHz, Math.Sqrt(0.5), 0) : Coefficients.Identity, ramp);
         // Reads four EQ and four dynamic bands, so both arrays need at least four entries.
         for (int i = 0; i < 4; i++)
         {
             EqBand band = s.Eq[i];
-            eq[i].Set(Coefficients.Design(FilterKind.Peak, SampleRate, band.Frequency, band.Q, band.GainDb), blockLength);
+            eq[i].Set(Coefficients.Design(FilterKind.Peak, SampleRate, band.Frequency, band.Q, band.GainDb), ramp);
             dynamicBands[i].Configure(s.Dynamic[i], initial);
         }
         compressor.Configure(s, initial);
@@ -122,18 +122,18 @@ public sealed class ProcessorChain
             double x = dry;
             // The high-pass and low-pass sit inside the EQ stage, so disabling EQ bypasses them
             // too.
-            double excursion = lowPass.Process(highPass.Process(x));
-            foreach (Biquad biquad in eq) excursion = biquad.Process(excursion);
+            double processed = lowPass.Process(highPass.Process(x));
+            foreach (Biquad biquad in eq) processed = biquad.Process(processed);
             // Each blend crossfades between a stage's input and output over about 5 ms, which
             // avoids clicks when a stage is toggled.
-            x += blends[0] * (excursion - x);
-            excursion = x;
-            foreach (DynamicEqBand band in dynamicBands) excursion = band.Process(excursion);
-            x += blends[1] * (excursion - x);
-            excursion = compressor.Process(x);
-            x += blends[2] * (excursion - x);
-            excursion = deEsser.Process(x);
-            x += blends[3] * (excursion - x);
+            x += blends[0] * (processed - x);
+            processed = x;
+            foreach (DynamicEqBand band in dynamicBands) processed = band.Process(processed);
+            x += blends[1] * (processed - x);
+            processed = compressor.Process(x);
+            x += blends[2] * (processed - x);
+            processed = deEsser.Process(x);
+            x += blends[3] * (processed - x);
             // Tone bypass fades the whole chain back to the gained dry signal. Output gain,
             // limiter and mute still apply.
             x = dry + blends[4] * (x - dry);
