@@ -58,7 +58,7 @@ public sealed class DynamicEqBand
     private double hz, q, previousDb;
     private int count;
     double rate;
-    public DynamicEqBand(double rate) { this.rate = rate; rms = new(this.rate); gain = new(); }
+    public DynamicEqBand(double rate) { this.rate = rate; rms = new(rate); gain = new(); }
     public double ReductionDb => gain.ReductionDb;
     public void Configure(DynamicBand b, bool initial)
     {
@@ -95,7 +95,7 @@ public sealed class MultibandCompressor
     public MultibandCompressor(double rate)
     {
         this.rate=rate;
-        detectors=[new(this.rate),new(this.rate),new(this.rate)];
+        detectors=[new(rate),new(rate),new(rate)];
         makeupSmoothing = AudioMath.TimeCoefficient(5,rate);}
     public double Reduction(int band) => gains[band].ReductionDb;
     public void Configure(Settings s, bool initial)
@@ -133,7 +133,7 @@ public sealed class DeEsser
     public DeEsser(double rate)
     {
         this.rate=rate;
-        detector=new(this.rate);}
+        detector=new(rate);}
     public double ReductionDb => gain.ReductionDb;
     public void Configure(Settings s, bool initial)
     { split.Configure(rate, s.DeEssHz, initial ? 0 : (int)(rate * .01)); wideband = s.DeEssWideband; gain.Configure(rate, s.DeEssThresholdDb, s.DeEssRatio, 3, s.DeEssAttackMs, s.DeEssReleaseMs, s.DeEssRangeDb); }
