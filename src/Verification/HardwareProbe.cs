@@ -5,7 +5,7 @@ public static class HardwareProbe
 {
     public static int Run(string path)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path))!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         using var engine = new AudioEngine();
         try
         {
