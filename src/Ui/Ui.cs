@@ -67,7 +67,7 @@ public sealed class AudioPlot:FrameworkElement
     {
         // Analyses only once a full 4096 frames exist, so the window never covers samples that
         // were never written.
-        if(Chain is { } c && c.Frames>=4096)
+        if(Chain is { } c && c.Frames>=Size)
         {
             int end=c.HistoryPosition;
             for(int i=0;i<Size;i++)
