@@ -3,16 +3,16 @@ namespace SyreLor.Verification{using SyreLor.Audio;using SyreLor.Dsp;using SyreL
 /// Returns 0 on pass and 1 on any exception, writing a JSON report either way.
 /// </summary>
 public static class UiCheck{public static int Run(string directory){Directory.CreateDirectory(directory);var results=new List<string>();MainWindow? window=null;try{window=new();window.Show();window.UpdateLayout();
- if(!window.VerificationState.Settings.Muted)throw new("UI startup not muted");results.Add($"Startup stopped/muted; ASIO driver names enumerated without opening device");
- Capture("ui-01-io",window,directory);var pair=window.VerificationState;pair.Tabs.SelectedIndex=1;window.UpdateLayout();var sliders=pair.Tabs.Descendants<Slider>().ToList();
+ if(!window.VerificationState.Settings.Muted)throw new("UI startup not muted");results.Add("Startup stopped/muted; ASIO driver names enumerated without opening device");
+ Capture("ui-01-io",window,directory);var state=window.VerificationState;state.Tabs.SelectedIndex=1;window.UpdateLayout();var sliders=state.Tabs.Descendants<Slider>().ToList();
  // The check assumes the second slider on this tab drives band 0's gain.
  if(sliders.Count!=12)throw new($"EQ expected 12 sliders; found {sliders.Count}");sliders[1].Value=6;if(window.VerificationState.Settings.Eq[0].GainDb!=6)throw new("EQ slider not connected to settings");
  // The response is read at band 0's own frequency, with 1.1 dB of tolerance.
- var plot=pair.Plot;var response=plot.ResponseDb(window.VerificationState.Settings.Eq[0].Frequency);if(Math.Abs(response-6)>1.1)throw new($"Plot response wrong: {response}");
+ var plot=state.Plot;var response=plot.ResponseDb(window.VerificationState.Settings.Eq[0].Frequency);if(Math.Abs(response-6)>1.1)throw new($"Plot response wrong: {response}");
  results.Add("EQ slider updates real settings and analytical transfer response");Capture("ui-02-eq",window,directory);
  // Each slider goes to 63% of its range, so -24..24 becomes 6.24. Validate throws if any resulting
  // setting is rejected.
- for(int tab=2;tab<pair.Tabs.Items.Count;tab++){pair.Tabs.SelectedIndex=tab;window.UpdateLayout();var tabSliders=pair.Tabs.Descendants<Slider>().ToList();if(tabSliders.Count==0)throw new($"No controls in tab {tab}");foreach(var slider in tabSliders)slider.Value=slider.Minimum+.63*(slider.Maximum-slider.Minimum);window.VerificationState.Settings.Validate();Capture($"ui-0{tab+1}-processor",window,directory);results.Add($"Tab {tab}: {tabSliders.Count} slider bindings exercised; settings valid");}
+ for(int tab=2;tab<state.Tabs.Items.Count;tab++){state.Tabs.SelectedIndex=tab;window.UpdateLayout();var tabSliders=state.Tabs.Descendants<Slider>().ToList();if(tabSliders.Count==0)throw new($"No controls in tab {tab}");foreach(var slider in tabSliders)slider.Value=slider.Minimum+.63*(slider.Maximum-slider.Minimum);window.VerificationState.Settings.Validate();Capture($"ui-0{tab+1}-processor",window,directory);results.Add($"Tab {tab}: {tabSliders.Count} slider bindings exercised; settings valid");}
  // Default Settings are applied last, so the mute check below sees a freshly rebuilt UI.
  var preset=JsonSerializer.Deserialize<Settings>(JsonSerializer.Serialize(window.VerificationState.Settings))!;preset.Validate();window.VerifyApply(preset);window.VerifyApply(new Settings());
  if(!window.VerificationState.Settings.Muted)throw new("Preset reload not muted");results.Add("Preset round-trip and repeated UI rebuild pass; mute retained");
@@ -24,9 +24,9 @@ public static class UiCheck{public static int Run(string directory){Directory.Cr
  if(!window.VerifySignalMeters(chain))throw new("UI meter bindings differ from DSP telemetry");results.Add("All 13 level/reduction meters match actual DSP telemetry exactly");
  // The bin must read 20·log10(0.25) within 0.001 dB, so the window's gain correction has to be
  // exact.
- pair.Plot.Chain=chain;pair.Plot.Refresh();var dynBin=pair.Plot.SpectrumBinDb(false,128);if(Math.Abs(dynBin-20*Math.Log10(.25))>.001)throw new($"FFT amplitude calibration failed: {dynBin}");results.Add($"4096-point Hann FFT calibrated: {dynBin:F6} dBFS for amplitude 0.25 fixture; hardware not activated");
+ state.Plot.Chain=chain;state.Plot.Refresh();var binDb=state.Plot.SpectrumBinDb(false,128);if(Math.Abs(binDb-20*Math.Log10(.25))>.001)throw new($"FFT amplitude calibration failed: {binDb}");results.Add($"4096-point Hann FFT calibrated: {binDb:F6} dBFS for amplitude 0.25 fixture; hardware not activated");
  // Detaches the test chain from the meters and plot before the final screenshot.
- window.VerifySignalMeters(new ProcessorChain(48000,null));pair.Plot.Chain=null;pair.Plot.Refresh();
+ window.VerifySignalMeters(new ProcessorChain(48000,null));state.Plot.Chain=null;state.Plot.Refresh();
  window.VerificationState.Tabs.SelectedIndex=2;window.Width=1000;window.Height=720;window.UpdateLayout();Capture("ui-06-compact",window,directory);
  File.WriteAllText(Path.Combine(directory,"ui-check.json"),JsonSerializer.Serialize(new{passed=true,results,mockInterfaceUsed=false,drivers=AudioEngine.Drivers()},new JsonSerializerOptions{WriteIndented=true}));window.Close();return 0;}
  catch(Exception ex){File.WriteAllText(Path.Combine(directory,"ui-check.json"),JsonSerializer.Serialize(new{passed=false,results,error=ex.ToString()},new JsonSerializerOptions{WriteIndented=true}));window?.Close();return 1;}}
