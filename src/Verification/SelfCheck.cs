@@ -34,12 +34,12 @@ public static class SelfCheck
                 var filter = new Biquad();
                 filter.Set(Coefficients.Design(FilterKind.HighPass, rate, 100, Math.Sqrt(0.5), 0), 0);
                 double cutoff = Measure(filter.Process, rate, 100);
-                double like = Measure(filter.Process, rate, 10, 0.1, 1.0);
+                double rejection = Measure(filter.Process, rate, 10, 0.1, 1.0);
                 // −3.0103 dB is half power, the expected cutoff for Q = √0.5.
                 Close(cutoff, -3.0103, 0.005);
                 // 10 Hz is a decade below cutoff, where a second-order slope gives about −40 dB.
-                Require(like < -39, "High-pass rejection too small");
-                return $"Cutoff {cutoff:F6} dB; 10 Hz rejection {like:F3} dB";
+                Require(rejection < -39, "High-pass rejection too small");
+                return $"Cutoff {cutoff:F6} dB; 10 Hz rejection {rejection:F3} dB";
             });
             Test($"Low-pass cutoff @ {rate}", () =>
             {
@@ -129,18 +129,18 @@ public static class SelfCheck
         });
         Test("Attack and release time constants", () =>
         {
-            var detector = new GainComputer();
-            detector.Configure(48000, -24, 4, 0, 10, 100, 120);
-            for (int i = 0; i < 480; ++i) detector.ProcessLevel(-8);
+            var computer = new GainComputer();
+            computer.Configure(48000, -24, 4, 0, 10, 100, 120);
+            for (int i = 0; i < 480; ++i) computer.ProcessLevel(-8);
             // 480 samples at 48 kHz are one 10 ms time constant. The target is (−8 − −24)·(1 −
             // 1/4) = 12 dB, and one constant reaches 1 − e⁻¹ of it, about 7.585 dB.
-            Close(detector.ReductionDb, 12 * (1 - Math.Exp(-1)), 1e-9);
-            double attacked = detector.ReductionDb;
-            for (int i = 0; i < 4800; ++i) detector.ProcessLevel(-120);
+            Close(computer.ReductionDb, 12 * (1 - Math.Exp(-1)), 1e-9);
+            double attacked = computer.ReductionDb;
+            for (int i = 0; i < 4800; ++i) computer.ProcessLevel(-120);
             // 4800 samples are one 100 ms release constant. The −120 level has zero target, so the
             // reduction decays to e⁻¹ of its attacked value.
-            Close(detector.ReductionDb, attacked * Math.Exp(-1), 1e-9);
-            return $"10 ms attack {attacked:F8} dB; 100 ms release {detector.ReductionDb:F8} dB; detector adds separate 5 ms RMS response";
+            Close(computer.ReductionDb, attacked * Math.Exp(-1), 1e-9);
+            return $"10 ms attack {attacked:F8} dB; 100 ms release {computer.ReductionDb:F8} dB; detector adds separate 5 ms RMS response";
         });
         Test("Multiband actual RMS compression", () =>
         {
